@@ -1,0 +1,29 @@
+using Microsoft.SqlServer.Server;
+using System;
+using System.Data.SqlTypes;
+
+[Serializable]
+[Microsoft.SqlServer.Server.SqlUserDefinedAggregate(Format.Native)]
+public struct BitwiseOR
+{
+    SqlInt64 partialResult;
+    public void Init()
+    {
+        this.partialResult = 0;
+    }
+
+    public void Accumulate(SqlInt64 Value)
+    {
+        this.partialResult |= Value;
+    }
+
+    public void Merge(BitwiseOR Group)
+    {
+         this.Accumulate(Group.Terminate());
+    }
+
+    public SqlInt64 Terminate()
+    {
+        return this.partialResult;
+    }
+}
