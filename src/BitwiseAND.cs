@@ -9,7 +9,7 @@ public struct BitwiseAND
     SqlInt64 partialResult;
     public void Init()
     {
-        this.partialResult = 0;
+        this.partialResult = -1;
     }
 
     public void Accumulate(SqlInt64 Value)

@@ -378,7 +378,7 @@ public class StoredProcedures
             }
 
             //Initialize new License
-            cvLic_Usage.OpType = newOpType == 1 ? CvLicenseUsage_OpType.Install : CvLicenseUsage_OpType.Uninstall;
+            cvLic_Usage.OpType = newOpType == 1 ? CvLicenseUsage_OpType.Install : CvLicenseUsage_OpType.UnInstall;
             cvLic_Usage.tOpTimeUTC =  Utils.ConvertFromUnixTime(newOpTime);
             cvLic_Usage.tExpiryDateUTC =   Utils.ConvertFromUnixTime(newExpDate);
             cvLic_Usage.Eval = newEval != 0;

@@ -1,0 +1,5 @@
+public enum CvLicenseUsage_OpType
+{
+    Install,
+    UnInstall
+}
