@@ -87,7 +87,7 @@ public class Program
 
     private static Type FindType(string name)
     {
-        return Security.GetTypes().FirstOrDefault(t => t.IsPublic || t.IsNestedPublic ? t.FullName.Replace('+', '.') == name : false);
+        return Security.GetTypes().FirstOrDefault(t => (t.IsPublic || t.IsNestedPublic) && t.FullName.Replace('+', '.') == name);
     }
 
     // As SQL Server runs an aggregate: two partial groups, each on its own instance, the second
