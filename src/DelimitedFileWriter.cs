@@ -4,6 +4,8 @@ using System.IO;
 
 public class DelimitedFileWriter
 {
+    private static readonly char[] CharsToQuote = { '"', '\r', '\n' };
+
     public static void WriteHeadersToStream(TextWriter writer, IDataRecord reader, string delimiter, bool quoteAll)
     {
         for (int i = 0; i < reader.FieldCount; i++)
@@ -28,7 +30,7 @@ public class DelimitedFileWriter
         {
             writer.Write(delimiter);
         }
-        if (quoteAll || value.Contains(delimiter) || value.IndexOfAny(new char[] { '"', '\r', '\n' }) >= 0)
+        if (quoteAll || value.Contains(delimiter) || value.IndexOfAny(CharsToQuote) >= 0)
         {
             value = "\"" + value.Replace("\"", "\"\"") + "\"";
         }

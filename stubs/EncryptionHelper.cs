@@ -27,24 +27,12 @@ namespace CVEncryptionHelper
 
         public int ConvertV3ToV5Password(string v3, ref string v5)
         {
-            string plainText = null;
-            if (!Decrypt('3', V3Key, v3, ref plainText))
-            {
-                return ErrorInvalidPassword;
-            }
-            v5 = Encrypt('5', V5Key, plainText);
-            return 0;
+            return Reencrypt('3', V3Key, v3, '5', V5Key, ref v5);
         }
 
         public int ConvertV5ToV3Password(string v5, ref string v3)
         {
-            string plainText = null;
-            if (!Decrypt('5', V5Key, v5, ref plainText))
-            {
-                return ErrorInvalidPassword;
-            }
-            v3 = Encrypt('3', V3Key, plainText);
-            return 0;
+            return Reencrypt('5', V5Key, v5, '3', V3Key, ref v3);
         }
 
         public bool comparePasswordHash(string password, string salt, string storedHash, ref int isValid, bool isV7)
@@ -62,6 +50,17 @@ namespace CVEncryptionHelper
         private static byte[] CreateKey(string name)
         {
             return SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("Security stand-in key " + name));
+        }
+
+        private static int Reencrypt(char fromForm, byte[] fromKey, string encryptedText, char toForm, byte[] toKey, ref string reencryptedText)
+        {
+            string plainText = null;
+            if (!Decrypt(fromForm, fromKey, encryptedText, ref plainText))
+            {
+                return ErrorInvalidPassword;
+            }
+            reencryptedText = Encrypt(toForm, toKey, plainText);
+            return 0;
         }
 
         private static string Encrypt(char form, byte[] key, string plainText)
