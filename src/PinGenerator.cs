@@ -102,9 +102,11 @@ public class PinGenerator
         if (BitConverter.IsLittleEndian)
             Array.Reverse(counterBytes);
 
-        HMACSHA1 hmac = new HMACSHA1(key);
-
-        byte[] hash = hmac.ComputeHash(counterBytes);
+        byte[] hash;
+        using (HMACSHA1 hmac = new HMACSHA1(key))
+        {
+            hash = hmac.ComputeHash(counterBytes);
+        }
 
         int offset = hash[hash.Length - 1] & 0x0f; //truncate
 

@@ -28,6 +28,7 @@ public class StoredProcedures
                 XmlReader xmlReader = cmd.ExecuteXmlReader();
                 XmlDocument xmlDocument = new XmlDocument();
                 XmlNode node = xmlDocument.ReadNode(xmlReader);
+                xmlReader.Close();
                 
                 string path = "";
                 readNodeChilds(node, path, taskId, subTaskId, cn);
@@ -39,6 +40,11 @@ public class StoredProcedures
 
     private static void readNodeChilds(XmlNode root, string path, int taskId, int subTaskId, SqlConnection oConn)
     {
+        if (root == null || root.Attributes == null)
+        {
+            return;
+        }
+
         if (path == "")
         {
             path = "options[1]/";
@@ -121,7 +127,7 @@ public class StoredProcedures
                 for (var j = 0; j < ips.Length; j++)
                     ip[j] = Convert.ToByte(ips[j]);
                 Int32 ipAddr = (ip[ipCount - 4] << 24) + (ip[ipCount - 3] << 16) + (ip[ipCount - 2] << 8) + ip[ipCount - 1];
-                strInt = ipAddr.ToString();
+                strInt = bIsStringIP != 0 ? ipList[i] : ipAddr.ToString();
             }
 
             if (String.IsNullOrEmpty(ipAddress))
