@@ -30,8 +30,7 @@ public class StoredProcedures
                 XmlNode node = xmlDocument.ReadNode(xmlReader);
                 xmlReader.Close();
                 
-                string path = "";
-                readNodeChilds(node, path, taskId, subTaskId, cn);
+                readNodeChilds(node, "", taskId, subTaskId, cn);
             }
 
             cn.Close();
@@ -428,12 +427,12 @@ public class StoredProcedures
                 return;
             }
 
-            isValid = (strTablePassword.ToString().CompareTo(strInputPassword.ToString()) != 0) ? 0 : 1;
+            isValid = (strTablePassword.CompareTo(strInputPassword) != 0) ? 0 : 1;
         }
         catch (Exception ex)
         {
             isValid = 0;
-            strError = ex.Message.ToString();
+            strError = ex.Message;
         }
     }
 
@@ -443,7 +442,6 @@ public class StoredProcedures
         try
         {
             strError = "";
-            string strTablePassword = "";
             string strInputPassword = "";
             string userpin = "";
             string encodedPassword = "";
@@ -509,7 +507,7 @@ public class StoredProcedures
         catch (Exception ex)
         {
             isValid = 0;
-            strError = ex.Message.ToString();
+            strError = ex.Message;
         }
     }
 
@@ -539,7 +537,7 @@ public class StoredProcedures
                     return;
                 }
 
-                isValid = (strTablePassword.ToString().CompareTo(strInputPassword.ToString()) != 0) ? 0 : 1;
+                isValid = (strTablePassword.CompareTo(strInputPassword) != 0) ? 0 : 1;
             }
             else if (strTablePswd[0] == '4') //new Hashing scheme   
             {
@@ -596,7 +594,7 @@ public class StoredProcedures
         catch (Exception ex)
         {
             isValid = 0;
-            strError = ex.Message.ToString();
+            strError = ex.Message;
         }
     }
 
@@ -607,7 +605,7 @@ public class StoredProcedures
         CVEncryptionHelper.EncryptionHelper obj = new CVEncryptionHelper.EncryptionHelper();
         try
         {
-            bool ret = obj.EncryptV3(plainText, ref encryptedText);
+            obj.EncryptV3(plainText, ref encryptedText);
         }
         catch (Exception e)
         {
@@ -622,7 +620,7 @@ public class StoredProcedures
         CVEncryptionHelper.EncryptionHelper obj = new CVEncryptionHelper.EncryptionHelper();
         try
         {
-            bool ret = obj.Decrypt(encryptedText, ref decryptedText);
+            obj.Decrypt(encryptedText, ref decryptedText);
         }
         catch (Exception e)
         {
