@@ -27,7 +27,7 @@ public class PinGenerator
     /// <returns>Comma-separated six-digit pins for the current interval and the grace intervals around it.</returns>
     public string GeneratePins(string secret)
     {
-        byte[] key = Process(secret);
+        byte[] key = DecodeBase32(secret);
         long counter = CurrentInterval;
         int graceInterval = GetTFAGraceIntervals();
 
@@ -38,7 +38,7 @@ public class PinGenerator
         }
         return allowedPins;
     }
-    private byte[] Process(string secret)
+    private byte[] DecodeBase32(string secret)
     {
 
         string base32Chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
@@ -66,7 +66,7 @@ public class PinGenerator
         int outputLength = (secretLength * bitsPerChar) / 8;
         byte[] output = new byte[outputLength];
         int currentBufferBits = 0;
-        int currentBufferMask = 0;
+        int currentBuffer = 0;
         int currentByte = 0;
         foreach (char c in secret.ToCharArray())
         {
@@ -76,12 +76,12 @@ public class PinGenerator
                 throw new Exception("Illegal character: " + c);
             }
 
-            currentBufferMask <<= bitsPerChar;
-            currentBufferMask |= (int)reverseLookup[c] & mask;
+            currentBuffer <<= bitsPerChar;
+            currentBuffer |= (int)reverseLookup[c] & mask;
             currentBufferBits += bitsPerChar;
             if (currentBufferBits >= 8)
             {
-                output[currentByte++] = (byte)(currentBufferMask >> (currentBufferBits - 8));
+                output[currentByte++] = (byte)(currentBuffer >> (currentBufferBits - 8));
                 currentBufferBits -= 8;
             }
         }
@@ -97,7 +97,7 @@ public class PinGenerator
     string GeneratePin(byte[] key, long counter)
     {
         // the counter is hashed as big-endian, but .Net uses little-endian
-        byte[] counterBytes = BitConverter.GetBytes((long)counter);
+        byte[] counterBytes = BitConverter.GetBytes(counter);
 
         if (BitConverter.IsLittleEndian)
             Array.Reverse(counterBytes);
