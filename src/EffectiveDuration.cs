@@ -68,8 +68,7 @@ public class EffectiveDuration : IBinarySerialize
         {
             duration += s.Duration;
         }
-        SqlInt32 seconds = new SqlInt32((int)duration);
-        return seconds;
+        return new SqlInt32((int)duration);
     }
 
     public void Read(BinaryReader r)

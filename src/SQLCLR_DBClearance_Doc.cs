@@ -51,16 +51,16 @@ public class sec_setBitMask : IBinarySerialize
     public SqlBinary Terminate()
     {
         //// now that the set maybe much smaller trim it down
-        int useJIndex = this.bitset.Length - 1; // get the last inidex of the array
+        int lastIndex = this.bitset.Length - 1; // get the last inidex of the array
 
-        while (useJIndex >= 0 && this.bitset[(useJIndex)] == 0)
+        while (lastIndex >= 0 && this.bitset[(lastIndex)] == 0)
         {
-            useJIndex = useJIndex - 1;
+            lastIndex = lastIndex - 1;
         }
 
-        byte[] newArray = new byte[useJIndex + 1];
+        byte[] newArray = new byte[lastIndex + 1];
 
-        Array.Copy(this.bitset, 0, newArray, 0, useJIndex + 1);
+        Array.Copy(this.bitset, 0, newArray, 0, lastIndex + 1);
 
 
         return new SqlBinary(newArray);
@@ -136,7 +136,7 @@ public class BitwiseORString : IBinarySerialize
 
     public void Read(BinaryReader r)
     {
-        int n = r.ReadInt32();
+        r.ReadInt32();
         partialString = r.ReadString();
 
     }

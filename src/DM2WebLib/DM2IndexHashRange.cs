@@ -128,7 +128,7 @@ namespace DM2WebLib
                 return null;
             }
 
-            long avgSize = (((long)max - (long)min)) / partitions;
+            long avgSize = ((long)max - min) / partitions;
             long clamp = Math.Max(1, avgSize);
             List<Range> result = new List<Range>(partitions);
 
@@ -185,13 +185,13 @@ namespace DM2WebLib
 
             var partitions = PartitionRange(nPartitions);
 
-            var strLString = new List<string>(nPartitions);
+            var rangeStrings = new List<string>(nPartitions);
             foreach (var range in partitions)
             {
-                strLString.Add(range.ToString());
+                rangeStrings.Add(range.ToString());
             }
 
-            return strLString;
+            return rangeStrings;
         }
     }
 }
